@@ -71,7 +71,7 @@ sealed class AgentService : ServiceBase
         // claim the flag.
         if (Volatile.Read(ref downloading) == 1)
             return new JsonObject { ["state"] = "folyamatban", ["version"] = version };
-        var json = await http.GetStringAsync("https://app.example/windows.json", ct);
+        var json = await http.GetStringAsync(Update.ManifestUrl, ct);
         var update = Update.Newer(json, Version.Parse(version));
         if (update is null)
             return new JsonObject { ["state"] = "naprakesz", ["version"] = version };

@@ -20,6 +20,7 @@ using Gtk;
 using WebKit;
 using Action = System.Action;
 using Task = System.Threading.Tasks.Task;
+using TimeSpan = System.TimeSpan;
 using Solrevik.Core;
 
 namespace Solrevik;
@@ -434,7 +435,7 @@ internal sealed class App
         content.AddScript(UserScript.New(
             """
             (() => {
-              if (window.top !== window || location.host !== 'netbird.company.example') return;
+              if (window.top !== window || location.host !== 'netbird.corp.example') return;
               const go = () => {
                 const a = [...document.querySelectorAll('a[href*="/oauth2/auth/"]')].find((x) => /authentik/i.test(x.textContent || ''));
                 if (a) { location.replace(a.href); return; }
@@ -645,8 +646,8 @@ internal sealed class App
                 if (r == MoonlightPair.Result.Paired && !peer.Help) MoonlightPair.Remember(Moonlight.Known, peer.Id);
             }
             var (w, h) = ScreenSize();
-            // The stream arguments are split on spaces into separate argument list entries.
-            var psi = Psi("/usr/libexec/solrevik/moonlight/AppRun", Remote.StreamArgs(ip, w, h).Split(' '));
+            // The stream arguments are one command line, with the host quoted.
+            var psi = new ProcessStartInfo("/usr/libexec/solrevik/moonlight/AppRun", Remote.StreamArgs(ip, w, h)) { UseShellExecute = false };
             foreach (var (key, val) in Moonlight.Env) psi.Environment[key] = val;
             Program.Debug($"stream: {ip} {w}x{h}");
             Process.Start(psi);

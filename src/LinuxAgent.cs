@@ -69,7 +69,7 @@ internal static class LinuxAgent {
     }
 
     /// <summary>The OS description from os-release, "Linux" if unreadable.</summary>
-    private static string Os() {
+    internal static string Os() {
         // Only an IOException falls back to "Linux". Other exceptions from reading os-release
         // propagate to the caller.
         try { return LinuxShell.OsName(File.ReadAllText("/etc/os-release")); }

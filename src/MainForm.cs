@@ -10,7 +10,7 @@ namespace Solrevik;
 /// <summary>A hub beágyazva, saját címsorral: az ablakkezelő utasításokat a hub üzenetben küldi.</summary>
 internal sealed class MainForm : Form
 {
-    private const string Home = "https://app.corp.example/";
+    private const string Home = Machine.Hub + "/";
     private readonly WebView2 web = new() { Dock = DockStyle.Fill };
     private readonly System.Windows.Forms.Timer idleTimer = new() { Interval = 15000 };
     private readonly OfflineGuard offline = new();
@@ -61,7 +61,7 @@ internal sealed class MainForm : Form
         }
         var core = web.CoreWebView2;
         core.Settings.IsNonClientRegionSupportEnabled = true;
-        await core.AddScriptToExecuteOnDocumentCreatedAsync("if (window.top === window && location.origin === 'https://app.corp.example') window.__solrevikWin = 1;");
+        await core.AddScriptToExecuteOnDocumentCreatedAsync($"if (window.top === window && location.origin === '{Machine.Hub}') window.__solrevikWin = 1;");
         // A külső linkek a gép böngészőjében nyílnak meg.
         core.NewWindowRequested += (_, e) =>
         {
@@ -132,7 +132,7 @@ internal sealed class MainForm : Form
                 case OfflineGuard.Act.Probe:
                     PostOffline(core, "checking");
                     int? code;
-                    try { using var r = await probe.GetAsync("https://app.corp.example/healthz", HttpCompletionOption.ResponseHeadersRead); code = (int)r.StatusCode; }
+                    try { using var r = await probe.GetAsync(Machine.Hub + "/healthz", HttpCompletionOption.ResponseHeadersRead); code = (int)r.StatusCode; }
                     catch (Exception) { code = null; }
                     await DoAsync(offline.OnProbe(code));
                     break;

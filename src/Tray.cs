@@ -90,7 +90,7 @@ sealed class Tray : IPathMethodHandler
                 "org.freedesktop.DBus", "/org/freedesktop/DBus", "org.freedesktop.DBus", "NameOwnerChanged",
                 (msg, _) => { var r = msg.GetBodyReader(); return (r.ReadString(), r.ReadString(), r.ReadString()); },
                 (e, c) => { if (e is null && c.Item1 == Watcher && c.Item3.Length > 0) _ = t.RegisterAsync(); },
-                null, false);
+                null, false, ObserverFlags.None);
             // Registers once now, for a watcher that is already running.
             await t.RegisterAsync();
             return t;

@@ -127,7 +127,7 @@ internal sealed class TrayContext : ApplicationContext
     {
         var s = await NetBirdClient.StatusAsync();
         nets = s.State == NbState.Connected ? await NetBirdClient.NetworksAsync() : Array.Empty<NbNetwork>();
-        autoConnect = s.State == NbState.NotInstalled ? null : await NetBirdClient.AutoConnectAsync();
+        autoConnect = s.State == NbState.Missing ? null : await NetBirdClient.AutoConnectAsync();
         ShowNetBird(s);
     }
 

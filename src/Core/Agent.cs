@@ -144,6 +144,7 @@ public sealed partial class Agent
             UpdateLoopAsync(stop.Token),
             ReportLoopAsync(stop.Token),
             CommandLoopAsync(stop.Token),
+            host.Prepare?.Invoke(this) ?? Task.CompletedTask,
         ];
     }
 
@@ -197,7 +198,7 @@ public sealed partial class Agent
                         var nb = await host.NetBirdStatus();
                         var body = Machine.Report(host.MachineName, host.Os, host.Version, nb);
 
-                        using var req = new HttpRequestMessage(HttpMethod.Post, "https://app.hub.example/api/machines/report")
+                        using var req = new HttpRequestMessage(HttpMethod.Post, Machine.Hub + "/api/machines/report")
                         {
                             Content = JsonContent.Create(body),
                         };
@@ -243,7 +244,7 @@ public sealed partial class Agent
     {
         if (machine.Token is not { } token)
             throw new InvalidOperationException("A gép még nincs regisztrálva – nyisd meg a Geomegát és lépj be.");
-        using var req = new HttpRequestMessage(method, "https://app.hub.example" + path)
+        using var req = new HttpRequestMessage(method, Machine.Hub + path)
         {
             Content = body is null ? null : JsonContent.Create(body),
         };

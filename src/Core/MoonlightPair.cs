@@ -44,7 +44,7 @@ public static class MoonlightPair
         {
             UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, CreateNoWindow = true,
         };
-        foreach (var a in Remote.PairArgs(ip, pin).Split(' ')) psi.ArgumentList.Add(a);
+        psi.Arguments = Remote.PairArgs(ip, pin);
         foreach (var (k, v) in env ?? new Dictionary<string, string>()) psi.Environment[k] = v;
         using var p = Process.Start(psi)!;
         var lines = Channel.CreateUnbounded<string>();

@@ -23,7 +23,7 @@ public static class NetBirdMenu
         items.Add(new(s.State is NbState.Connected or NbState.Connecting
                 ? "Kikapcsolás"
                 : s.State == NbState.NeedsLogin ? "Bejelentkezés (Solrevik-fiókkal)" : "Bekapcsolás", "nb-toggle",
-            !busy && s.State != NbState.NotInstalled));
+            !busy && s.State != NbState.Missing));
         var h = items;
         if (conn)
         {
@@ -58,7 +58,7 @@ public static class NetBirdMenu
         h.Add(NbMenuItem.Line);
         if (autoConnect is { } auto)
             h.Add(new NbMenuItem("Kapcsolódás induláskor", auto ? "auto-off" : "auto-on", conn && !busy, auto));
-        h.Add(new NbMenuItem("Hibakereső csomag készítése…", "debug", !busy && s.State != NbState.NotInstalled));
+        h.Add(new NbMenuItem("Hibakereső csomag készítése…", "debug", !busy && s.State != NbState.Missing));
         return new NbMenuItem(s.Text, null, Children: h);
     }
 

@@ -1,0 +1,154 @@
+// Test helper: starts what the end-to-end tests run against, the way a user runs it (as root, after
+// `stubs/setup`, inside `xvfb-run -a dbus-run-session`): the hub stand-in, the agent and the app.
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Solrevik.Core;
+using Xunit;
+
+namespace Solrevik.Tests;
+
+[CollectionDefinition("stack")]
+public sealed class StackCollection : ICollectionFixture<Stack> { }
+
+public sealed class Stack : IDisposable
+{
+    public static readonly string Root = FindRoot(AppContext.BaseDirectory);
+    public static readonly string Exe = Path.Combine(Root, "src/Solrevik.Linux/bin",
+        AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug", "net10.0/solrevik");
+    public const string StubState = "/var/lib/solrevik-stubs";
+    public static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    public readonly string Home = Directory.CreateTempSubdirectory("solrevik-home-").FullName;
+    public readonly Notifications Notes = Notifications.StartAsync().GetAwaiter().GetResult();
+    private Process? hub, agent;
+    public Process? App;
+    public readonly List<string> AppLog = [];
+
+    public Stack()
+    {
+        File.Delete(Path.Combine(StubState, "hub.json"));
+        StartHub();
+        StartAgent(fresh: true);
+    }
+
+    private static string FindRoot(string dir) =>
+        File.Exists(Path.Combine(dir, "Solrevik.slnx")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);
+
+    public static Process Start(string exe, IEnumerable<string> args, List<string>? log = null,
+        IDictionary<string, string>? env = null)
+    {
+        var psi = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (k, v) in env ?? new Dictionary<string, string>()) psi.Environment[k] = v;
+        var p = Process.Start(psi)!;
+        void Collect(object _, DataReceivedEventArgs e) { if (e.Data != null && log != null) lock (log) log.Add(e.Data); }
+        p.OutputDataReceived += Collect;
+        p.ErrorDataReceived += Collect;
+        p.BeginOutputReadLine();
+        p.BeginErrorReadLine();
+        return p;
+    }
+
+    public void StartHub()
+    {
+        hub = Start("python3", [Path.Combine(Root, "stubs/hub/hub.py")]);
+        Until(async () => (await Http.GetAsync(Machine.Hub + "/healthz")).IsSuccessStatusCode, 20);
+    }
+
+    public void StopHub() { Stop(hub); hub = null; }
+
+    public readonly List<string> AgentLog = [];
+
+    public void StartAgent(bool fresh = false)
+    {
+        if (fresh && Directory.Exists("/var/lib/solrevik")) Directory.Delete("/var/lib/solrevik", true);
+        agent = Start(Exe, ["--agent"], AgentLog);
+        Until(async () => (await Pipe.AskAsync(new JsonObject { ["cmd"] = "status" })).ContainsKey("version"), 20);
+    }
+
+    public void StopAgent() { Stop(agent); agent = null; }
+
+    /// <summary>Starts `solrevik` with its own home, so its data and the Downloads folder are the test's.</summary>
+    public Process StartApp(params string[] args)
+    {
+        Stop(App);
+        lock (AppLog) AppLog.Clear();
+        App = Start(Exe, args, AppLog, new Dictionary<string, string>
+        {
+            ["HOME"] = Home, ["WEBKIT_DISABLE_SANDBOX_THIS_IS_DANGEROUS"] = "1",
+            ["PATH"] = "/usr/local/bin:/usr/local/sbin:/usr/sbin:/usr/bin:/sbin:/bin",
+        });
+        return App;
+    }
+
+    public static void Stop(Process? p)
+    {
+        if (p is null || p.HasExited) return;
+        p.Kill(entireProcessTree: true);
+        p.WaitForExit(10_000);
+    }
+
+    public static Task<JsonObject> Ask(JsonObject request, int timeoutMs = 5000) => Pipe.AskAsync(request, timeoutMs);
+
+    /// <summary>A call to the hub stand-in (its API or its /_stub/ test controls).</summary>
+    public static async Task<JsonNode?> HubAsync(string path, JsonObject? body = null, string? token = null)
+    {
+        using var req = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, Machine.Hub + path)
+        { Content = body is null ? null : new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json") };
+        req.Headers.Add("X-Hub", "1");
+        if (token != null) req.Headers.Authorization = new("Bearer", token);
+        using var r = await Http.SendAsync(req);
+        var text = await r.Content.ReadAsStringAsync();
+        return text.Length > 0 ? JsonNode.Parse(text) : null;
+    }
+
+    /// <summary>Queues actions for the hub page (it polls and runs them: {click: selector}, {fill, value}).</summary>
+    public static Task PageAsync(params JsonObject[] actions) => HubAsync("/_stub/page-actions", new JsonObject { ["actions"] = new JsonArray(actions) });
+
+    /// <summary>Polls until the probe answers true (exceptions count as false).</summary>
+    public static void Until(Func<Task<bool>> probe, int seconds, string? what = null)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            try { if (probe().GetAwaiter().GetResult()) return; }
+            catch (Exception) { }
+            if (DateTime.UtcNow > end) throw new TimeoutException(what ?? "timed out");
+            Thread.Sleep(300);
+        }
+    }
+
+    public static void Until(Func<bool> probe, int seconds, string? what = null) => Until(() => Task.FromResult(probe()), seconds, what);
+
+    /// <summary>The tray menu as the app publishes it: id, label and enabled, read with gdbus.</summary>
+    public List<(int Id, string Label, bool Enabled)> Menu()
+    {
+        var o = Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.GetLayout 0 -1 []");
+        return Regex.Matches(o, @"\((\d+), \{([^{}]*)\}").Select(m => (int.Parse(m.Groups[1].Value),
+            Regex.Match(m.Groups[2].Value, @"'label': <'((?:[^'\\]|\\.)*)'>").Groups[1].Value,
+            !m.Groups[2].Value.Contains("'enabled': <false>"))).Where(e => e.Item1 > 0).ToList();
+    }
+
+    public void Click(string label)
+    {
+        var id = Menu().First(e => e.Label.StartsWith(label, StringComparison.Ordinal)).Id;
+        Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.Event {id} clicked '<0>' 0");
+    }
+
+    public static string Gdbus(string args)
+    {
+        var psi = new ProcessStartInfo("sh", ["-c", "gdbus call --session " + args]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var p = Process.Start(psi)!;
+        var o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return o;
+    }
+
+    public void Dispose()
+    {
+        Stop(App);
+        StopAgent();
+        StopHub();
+    }
+}
