@@ -21,6 +21,8 @@ using WebKit;
 using Action = System.Action;
 using Task = System.Threading.Tasks.Task;
 using TimeSpan = System.TimeSpan;
+using File = System.IO.File;
+using DateTime = System.DateTime;
 using Solrevik.Core;
 
 namespace Solrevik;

@@ -94,7 +94,7 @@ internal sealed class MainWindow
         {
             // The bridge always posts a JSON string, so any other value is dropped.
             if (!args.Value.IsString()) return;
-            _ = OnMessageAsync(args.Value.ToString());
+            OnMessageAsync(args.Value.ToString());
         };
 
         // The view gets the shared session, so its downloads reach Downloads. It also gets the
