@@ -88,8 +88,16 @@ class H(BaseHTTPRequestHandler):
     def err(self, code, msg): self.send(code, {"error": msg})
 
     def raw(self):
-        n = int(self.headers.get("Content-Length") or 0)
-        return self.rfile.read(n) if n else b""
+        """The request body; .NET's JsonContent sends it chunked, curl and the page with a length."""
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            n = int(self.headers.get("Content-Length") or 0)
+            return self.rfile.read(n) if n else b""
+        data = b""
+        while (n := int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)):
+            data += self.rfile.read(n)
+            self.rfile.readline()
+        while self.rfile.readline() not in (b"\r\n", b"\n", b""): pass
+        return data
 
     def body(self):
         try: return json.loads(self.raw() or b"{}")

@@ -28,8 +28,51 @@ public sealed class Stack : IDisposable
     public Stack()
     {
         File.Delete(Path.Combine(StubState, "hub.json"));
+        File.Delete(NetBirdState);
+        Run("pkill", "-f /usr/bin/sunshine");
+        if (Environment.GetEnvironmentVariable("DISPLAY") != null) wm = Start("openbox", []);
         StartHub();
         StartAgent(fresh: true);
+    }
+
+    private readonly Process? wm;
+    public const string NetBirdState = StubState + "/netbird.json";
+    public const string Company = "https://netbird.corp.example:443";
+
+    /// <summary>Puts the NetBird CLI stand-in into a state (its JSON state file).</summary>
+    public static void NetBird(bool loggedIn, bool connected, string management = Company)
+    {
+        Run("netbird", "status --json");
+        var o = JsonNode.Parse(File.ReadAllText(NetBirdState))!.AsObject();
+        o["loggedIn"] = loggedIn; o["connected"] = connected; o["management"] = management;
+        File.WriteAllText(NetBirdState, o.ToJsonString());
+    }
+
+    public static JsonObject NetBirdFile() => JsonNode.Parse(File.ReadAllText(NetBirdState))!.AsObject();
+
+    /// <summary>Runs a command to its end: exit code and output.</summary>
+    public static (int Code, string Out) Run(string exe, string args, IDictionary<string, string>? env = null, int seconds = 90)
+    {
+        var log = new List<string>();
+        using var p = Start(exe, args.Split(' ', StringSplitOptions.RemoveEmptyEntries), log, env);
+        if (!p.WaitForExit(seconds * 1000)) { Stop(p); throw new TimeoutException(exe + " " + args); }
+        p.WaitForExit();
+        lock (log) return (p.ExitCode, string.Join("\n", log));
+    }
+
+    /// <summary>The machine as the hub stand-in holds it.</summary>
+    public static async Task<JsonObject> HubMachineAsync(string id) => (await HubAsync("/_stub/state"))!["machines"]![id]!.AsObject();
+
+    /// <summary>Registers the agent's machine at the hub the way the page does and hands the token to the agent.</summary>
+    public static async Task<string> RegisterAsync()
+    {
+        var id = (string)(await Ask(new JsonObject { ["cmd"] = "machine" }))["machineId"]!;
+        var r = await HubAsync("/api/machines/register", new JsonObject { ["machineId"] = id, ["name"] = Environment.MachineName, ["os"] = "Linux", ["appVersion"] = "0.9.0" });
+        var reports = (int?)(await HubMachineAsync(id))["reports"] ?? 0;
+        await Ask(new JsonObject { ["cmd"] = "register", ["token"] = r!["token"]!.GetValue<string>() });
+        // Registering wakes the report loop; once its report is in, the token is settled.
+        Until(async () => (int?)(await HubMachineAsync(id))["reports"] > reports, 60, "report after register");
+        return id;
     }
 
     private static string FindRoot(string dir) =>
@@ -52,11 +95,13 @@ public sealed class Stack : IDisposable
 
     public void StartHub()
     {
-        hub = Start("python3", [Path.Combine(Root, "stubs/hub/hub.py")]);
+        hub = Start("python3", [Path.Combine(Root, "stubs/hub/hub.py")], HubLog);
         Until(async () => (await Http.GetAsync(Machine.Hub + "/healthz")).IsSuccessStatusCode, 20);
     }
 
     public void StopHub() { Stop(hub); hub = null; }
+
+    public readonly List<string> HubLog = [];
 
     public readonly List<string> AgentLog = [];
 
@@ -104,7 +149,32 @@ public sealed class Stack : IDisposable
     }
 
     /// <summary>Queues actions for the hub page (it polls and runs them: {click: selector}, {fill, value}).</summary>
-    public static Task PageAsync(params JsonObject[] actions) => HubAsync("/_stub/page-actions", new JsonObject { ["actions"] = new JsonArray(actions) });
+    public static Task PageAsync(JsonObject action) => HubAsync("/_stub/page-actions", action);
+
+    public static async Task<JsonObject> PageLogAsync() => (await HubAsync("/_stub/page-log"))!.AsObject();
+
+    /// <summary>Whether the page sent the host a message of this action (kind solrevik-win).</summary>
+    public static async Task<bool> PageSentAsync(string action) =>
+        (await PageLogAsync())["sent"]!.AsArray().Any(m => (string?)m?["action"] == action);
+
+    /// <summary>Whether the host delivered to the page a message that matches.</summary>
+    public static async Task<bool> PageReceivedAsync(Func<JsonNode, bool> match) =>
+        (await PageLogAsync())["received"]!.AsArray().Any(m => m != null && match(m));
+
+    /// <summary>Starts the app (without the hand-off) and waits until the hub page is loaded with its host bridge.</summary>
+    public void StartLoaded(params string[] args)
+    {
+        Stop(App);
+        Http.DeleteAsync(Machine.Hub + "/_stub/page-log").Wait();
+        Http.GetAsync(Machine.Hub + "/_stub/page-actions").Wait();
+        StartApp(["--classic", .. args]);
+        Until(() => PageSentAsync("help-state"), 60, "hub page loaded");
+    }
+
+    /// <summary>Whether the app's top-level window of this title is mapped on the display.</summary>
+    public static bool Shown(string title = "Solrevik") => Run("xwininfo", "-name " + title).Out.Contains("IsViewable");
+
+    public string AppEnv(string key) => key == "HOME" ? Home : "";
 
     /// <summary>Polls until the probe answers true (exceptions count as false).</summary>
     public static void Until(Func<Task<bool>> probe, int seconds, string? what = null)
@@ -124,7 +194,7 @@ public sealed class Stack : IDisposable
     /// <summary>The tray menu as the app publishes it: id, label and enabled, read with gdbus.</summary>
     public List<(int Id, string Label, bool Enabled)> Menu()
     {
-        var o = Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.GetLayout 0 -1 []");
+        var o = Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.GetLayout -- 0 -1 \"@as []\"");
         return Regex.Matches(o, @"\((\d+), \{([^{}]*)\}").Select(m => (int.Parse(m.Groups[1].Value),
             Regex.Match(m.Groups[2].Value, @"'label': <'((?:[^'\\]|\\.)*)'>").Groups[1].Value,
             !m.Groups[2].Value.Contains("'enabled': <false>"))).Where(e => e.Item1 > 0).ToList();
@@ -133,7 +203,7 @@ public sealed class Stack : IDisposable
     public void Click(string label)
     {
         var id = Menu().First(e => e.Label.StartsWith(label, StringComparison.Ordinal)).Id;
-        Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.Event {id} clicked '<0>' 0");
+        Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.Event -- {id} clicked '<0>' 0");
     }
 
     public static string Gdbus(string args)
@@ -150,5 +220,7 @@ public sealed class Stack : IDisposable
         Stop(App);
         StopAgent();
         StopHub();
+        Stop(wm);
+        Run("pkill", "-f /usr/bin/sunshine");
     }
 }
