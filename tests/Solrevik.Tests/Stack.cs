@@ -25,10 +25,22 @@ public sealed class Stack : IDisposable
     public Process? App;
     public readonly List<string> AppLog = [];
 
+    private static Stack? Current;
+
+    /// <summary>What the app, the agent and the notifications said last, for a failed wait.</summary>
+    private string Diagnostics()
+    {
+        string Tail(List<string> log) { lock (log) return string.Join("\n  ", log.TakeLast(15)); }
+        var menu = App is { HasExited: false } ? string.Join(" | ", Menu().Select(e => e.Label)) : "";
+        return $"\nmenu: {menu}\nnotifications: {string.Join(" | ", Notes.Seen)}\napp:\n  {Tail(AppLog)}\nagent:\n  {Tail(AgentLog)}";
+    }
+
     public Stack()
     {
+        Current = this;
         File.Delete(Path.Combine(StubState, "hub.json"));
         File.Delete(NetBirdState);
+        NetBird(loggedIn: true, connected: false);
         Run("pkill", "-f /usr/bin/sunshine");
         if (Environment.GetEnvironmentVariable("DISPLAY") != null) wm = Start("openbox", []);
         StartHub();
@@ -174,7 +186,11 @@ public sealed class Stack : IDisposable
     /// <summary>Whether the app's top-level window of this title is mapped on the display.</summary>
     public static bool Shown(string title = "Solrevik") => Run("xwininfo", "-name " + title).Out.Contains("IsViewable");
 
-    public string AppEnv(string key) => key == "HOME" ? Home : "";
+    /// <summary>The menu shown over the main window: a popover surface of the app next to it.</summary>
+    public static bool PopoverShown() => Regex.Matches(Run("xwininfo", "-root -tree").Out,
+        @"""solrevik"": \(""solrevik"" ""solrevik""\)\s+(\d+)x").Any(m => int.Parse(m.Groups[1].Value) > 1);
+
+    public void Activate() => Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /StatusNotifierItem --method org.kde.StatusNotifierItem.Activate -- 0 0");
 
     /// <summary>Polls until the probe answers true (exceptions count as false).</summary>
     public static void Until(Func<Task<bool>> probe, int seconds, string? what = null)
@@ -184,7 +200,7 @@ public sealed class Stack : IDisposable
         {
             try { if (probe().GetAwaiter().GetResult()) return; }
             catch (Exception) { }
-            if (DateTime.UtcNow > end) throw new TimeoutException(what ?? "timed out");
+            if (DateTime.UtcNow > end) throw new TimeoutException((what ?? "timed out") + Current?.Diagnostics());
             Thread.Sleep(300);
         }
     }
@@ -200,15 +216,22 @@ public sealed class Stack : IDisposable
             !m.Groups[2].Value.Contains("'enabled': <false>"))).Where(e => e.Item1 > 0).ToList();
     }
 
+    /// <summary>Clicks an entry once the menu shows it; as a tray host does, it asks for a refresh before it looks.</summary>
     public void Click(string label)
     {
-        var id = Menu().First(e => e.Label.StartsWith(label, StringComparison.Ordinal)).Id;
+        var id = 0;
+        Until(() =>
+        {
+            Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.AboutToShow -- 0");
+            id = Menu().FirstOrDefault(e => e.Enabled && e.Label.StartsWith(label, StringComparison.Ordinal)).Id;
+            return id > 0;
+        }, 30, "menu: " + label);
         Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.Event -- {id} clicked '<0>' 0");
     }
 
     public static string Gdbus(string args)
     {
-        var psi = new ProcessStartInfo("sh", ["-c", "gdbus call --session " + args]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo("sh", ["-c", "gdbus call --session " + args]) { RedirectStandardOutput = true, RedirectStandardError = true, Environment = { ["LC_ALL"] = "C.UTF-8" } };
         using var p = Process.Start(psi)!;
         var o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
         p.WaitForExit();
