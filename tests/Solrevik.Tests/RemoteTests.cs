@@ -41,6 +41,7 @@ public class RemoteTests(Stack s)
     public async Task J9_RemoteDesktopToTheOwnMachine()
     {
         Stack.NetBird(loggedIn: true, connected: true);
+        await Stack.HubAsync("/_stub/reset", new JsonObject());
         s.StartLoaded("--hidden");
         var id = await Stack.RegisterAsync();
         s.Click(Environment.MachineName);
@@ -59,6 +60,7 @@ public class RemoteTests(Stack s)
     public async Task J10_HelpRequestFromAskToEnd()
     {
         Stack.NetBird(loggedIn: true, connected: true);
+        await Stack.HubAsync("/_stub/reset", new JsonObject());
         s.StartLoaded();
         var id = await Stack.RegisterAsync();
         // The helper's machine is not paired with this one yet.

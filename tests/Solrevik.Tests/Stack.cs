@@ -55,12 +55,22 @@ public sealed class Stack : IDisposable
     public static void NetBird(bool loggedIn, bool connected, string management = Company)
     {
         Run("netbird", "status --json");
-        var o = JsonNode.Parse(File.ReadAllText(NetBirdState))!.AsObject();
-        o["loggedIn"] = loggedIn; o["connected"] = connected; o["management"] = management;
-        File.WriteAllText(NetBirdState, o.ToJsonString());
+        Until(() =>
+        {
+            var o = NetBirdFile();
+            o["loggedIn"] = loggedIn; o["connected"] = connected; o["management"] = management;
+            File.WriteAllText(NetBirdState, o.ToJsonString());
+            return true;
+        }, 10, "netbird state");
     }
 
-    public static JsonObject NetBirdFile() => JsonNode.Parse(File.ReadAllText(NetBirdState))!.AsObject();
+    /// <summary>The stand-in's state; it locks the file while a command runs, so a read waits for that.</summary>
+    public static JsonObject NetBirdFile()
+    {
+        for (var i = 0; ; i++)
+            try { return JsonNode.Parse(File.ReadAllText(NetBirdState))!.AsObject(); }
+            catch (IOException) when (i < 50) { Thread.Sleep(100); }
+    }
 
     /// <summary>Runs a command to its end: exit code and output.</summary>
     public static (int Code, string Out) Run(string exe, string args, IDictionary<string, string>? env = null, int seconds = 90)
@@ -210,19 +220,20 @@ public sealed class Stack : IDisposable
     /// <summary>The tray menu as the app publishes it: id, label and enabled, read with gdbus.</summary>
     public List<(int Id, string Label, bool Enabled)> Menu()
     {
+        // As a tray host does when the menu opens: the app refreshes it, the next read shows that.
+        Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.AboutToShow -- 0");
         var o = Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.GetLayout -- 0 -1 \"@as []\"");
         return Regex.Matches(o, @"\((\d+), \{([^{}]*)\}").Select(m => (int.Parse(m.Groups[1].Value),
             Regex.Match(m.Groups[2].Value, @"'label': <'((?:[^'\\]|\\.)*)'>").Groups[1].Value,
             !m.Groups[2].Value.Contains("'enabled': <false>"))).Where(e => e.Item1 > 0).ToList();
     }
 
-    /// <summary>Clicks an entry once the menu shows it; as a tray host does, it asks for a refresh before it looks.</summary>
+    /// <summary>Clicks an entry once the menu shows it.</summary>
     public void Click(string label)
     {
         var id = 0;
         Until(() =>
         {
-            Gdbus($"--dest org.kde.StatusNotifierItem-{App!.Id}-1 --object-path /MenuBar --method com.canonical.dbusmenu.AboutToShow -- 0");
             id = Menu().FirstOrDefault(e => e.Enabled && e.Label.StartsWith(label, StringComparison.Ordinal)).Id;
             return id > 0;
         }, 30, "menu: " + label);
