@@ -202,7 +202,7 @@ class H(BaseHTTPRequestHandler):
                 if not re.fullmatch(r"\d{4}", pin): return self.err(400, "hibás PIN")
                 t.setdefault("queue", []).append({"kind": "pair", "pin": pin, "name": f"Solrevik – {m['name']}"[:60],
                                                   "help": help_on(t), "by": m["ownerName"]})
-                return self.send(200, {"ip": t.get("ip", "")})
+                return self.send(200, {"ip": t.get("ip") or None})
             if p == "/api/machines/help":
                 if b.get("on") is True and b.get("extend") is True:
                     if not help_on(m): return self.err(409, "nincs aktív segítségkérés")

@@ -47,7 +47,7 @@ public class RemoteTests(Stack s)
         s.Click(Environment.MachineName);
         var known = Path.Combine(s.Home, ".local/share/solrevik/moonlight/paired-machines");
         Stack.Until(() => File.Exists(known) && File.ReadAllText(known).Contains(id), 90, "paired");
-        Stack.Until(Streaming, 20, "stream");
+        Stack.Until(() => Streaming() && s.AppLog.ToList().Any(l => l.Contains("Stream started: Desktop on 127.0.0.1")), 20, "stream");
         await SunshineAsync("/api/apps/close", new JsonObject());
         Stack.Until(() => !Streaming(), 20, "stream closed");
 
