@@ -32,12 +32,15 @@ public sealed partial class Agent
     private async Task CommandAsync(JsonObject c)
     {
         if (Remote.PairCommand(c) is { } pair) await PairAsync(pair.Pin, pair.Name, pair.Help, pair.By);
-        else if (Remote.HelpCommand(c) is { Kind: "help-end" }) await EndHelpAsync(false);
-        else if (Remote.HelpCommand(c) is { } claim && help is { } h)
+        else if (Remote.HelpCommand(c) is { } cmd)
         {
-            help = h with { ClaimedBy = claim.ByName };
-            SaveHelp(help);
-            host.Log("segítségkérés vállalva: " + claim.ByName);
+            if (cmd.Kind == "help-end") await EndHelpAsync(false);
+            else if (help is { } h)
+            {
+                help = h with { ClaimedBy = cmd.ByName };
+                SaveHelp(help);
+                host.Log("segítségkérés vállalva: " + cmd.ByName);
+            }
         }
     }
 
