@@ -45,6 +45,8 @@ public sealed class Stack : IDisposable
         if (Environment.GetEnvironmentVariable("DISPLAY") != null) wm = Start("openbox", []);
         StartHub();
         StartAgent(fresh: true);
+        // The agent's own setup installs what is missing on its first start.
+        Until(() => new[] { "/usr/bin/netbird", "/usr/bin/sunshine", "/usr/libexec/solrevik/moonlight/AppRun" }.All(File.Exists), 120, "agent setup");
     }
 
     private readonly Process? wm;
@@ -54,10 +56,10 @@ public sealed class Stack : IDisposable
     /// <summary>Puts the NetBird CLI stand-in into a state (its JSON state file).</summary>
     public static void NetBird(bool loggedIn, bool connected, string management = Company)
     {
-        Run("netbird", "status --json");
         Until(() =>
         {
-            var o = NetBirdFile();
+            // The stand-in fills in what a new state file leaves out.
+            var o = File.Exists(NetBirdState) ? NetBirdFile() : new JsonObject();
             o["loggedIn"] = loggedIn; o["connected"] = connected; o["management"] = management;
             File.WriteAllText(NetBirdState, o.ToJsonString());
             return true;
