@@ -130,7 +130,8 @@ sealed class AgentService : ServiceBase
             var pw = Remote.NewPassword();
             // Credentials are set before the config is written and the password is saved, then the
             // service is restarted with a three-second gap to load both.
-            await RunAsync(exe, "--creds solrevik " + pw, SunshineDir);
+            if (await RunAsync(exe, "--creds solrevik " + pw, SunshineDir) != 0)
+                throw new InvalidOperationException("sunshine --creds: sikertelen");
             Directory.CreateDirectory(Path.GetDirectoryName(conf)!);
             File.WriteAllText(conf, wanted);
             agent.SaveSunshinePassword(pw);
@@ -147,15 +148,16 @@ sealed class AgentService : ServiceBase
         }
     }
 
-    static async Task RunAsync(string exe, string args, string? cwd = null)
+    static async Task<int> RunAsync(string exe, string args, string? cwd = null)
     {
         using var p = System.Diagnostics.Process.Start(
             new System.Diagnostics.ProcessStartInfo(exe, args)
             { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = cwd ?? "" })!;
         // If the process runs past 60 seconds, WaitForExitAsync throws OperationCanceledException
-        // and the process keeps running. The exit code is never read.
+        // and the process keeps running. The exit code is returned to the caller.
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         await p.WaitForExitAsync(cts.Token);
+        return p.ExitCode;
     }
 
     static void Protect(string stateDir)

@@ -380,9 +380,9 @@ internal sealed class App
             return;
         }
         nb = s;
-        // The tray tooltip distinguishes only connected from everything else. The help state
-        // overrides it in `ShowHelpCoreAsync`.
-        tray?.SetState(false, s.State == NbState.Connected ? "Céges hálózat: kapcsolódva" : "Solrevik");
+        // An active help request keeps the tray's attention state and text; otherwise the tooltip
+        // distinguishes only connected from everything else.
+        tray?.SetState(helpOn, helpOn ? "Segítségkérés aktív" : s.State == NbState.Connected ? "Céges hálózat: kapcsolódva" : "Solrevik");
         BuildMenu();
     }
 
@@ -592,7 +592,8 @@ internal sealed class App
                 var password = Remote.NewPassword();
                 // Order matters: set the host's credentials, write the config, hand the same
                 // password to the service, then restart so the running host loads both.
-                await RunAsync(SunshineExe, ["--creds", "solrevik", password], TimeSpan.FromSeconds(30));
+                if (await RunAsync(SunshineExe, ["--creds", "solrevik", password], TimeSpan.FromSeconds(30)) != 0)
+                    throw new InvalidOperationException("sunshine --creds: sikertelen");
                 Directory.CreateDirectory(dir);
                 // Line endings are normalised to `\n` before writing.
                 await File.WriteAllTextAsync(conf, Remote.ApplySettings(current).Replace("\r\n", "\n"));
@@ -729,7 +730,8 @@ internal sealed class App
         // label changes wait for the next `BuildMenu`.
         var changed = on != helpOn || people.Count != peopleSeen;
         helpOn = on;
-        helpEnding = false;
+        // Cleared only once help is seen off: a poll that overlaps the user's own end still sees it on.
+        if (!on) helpEnding = false;
         // Seen-state is reset while help is off, so the next request starts counting from zero.
         peopleSeen = on ? people.Count : 0;
         claimedSeen = on ? claimedBy : "";
@@ -830,10 +832,10 @@ internal sealed class App
     }
 
     /// <summary>
-    /// The exit code is ignored: only a timeout counts as failure. The process tree is then killed
-    /// and a `TimeoutException` thrown.
+    /// Returns the exit code for the caller to check. A timeout kills the process tree and throws
+    /// a `TimeoutException`.
     /// </summary>
-    private static async Task RunAsync(string exe, IEnumerable<string> args, TimeSpan timeout)
+    private static async Task<int> RunAsync(string exe, IEnumerable<string> args, TimeSpan timeout)
     {
         using var p = Process.Start(Psi(exe, args))!;
         using var cts = new CancellationTokenSource(timeout);
@@ -847,6 +849,7 @@ internal sealed class App
             try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             throw new TimeoutException(Path.GetFileName(exe) + ": nem fejeződött be");
         }
+        return p.ExitCode;
     }
 
 }

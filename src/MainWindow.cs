@@ -372,15 +372,15 @@ internal sealed class MainWindow
         // Skips while a registration script is still waiting for its reply, while offline, or when
         // not on the hub.
         if (registering || offline.Showing || !IsHub(web.GetUri())) return;
+        // Set before the pipe is asked, so a second hub load meanwhile skips. It is cleared when
+        // there is nothing to register, by the next routed page message or by an exception.
+        registering = true;
         try
         {
             var reply = await Core.Pipe.AskAsync(new JsonObject { ["cmd"] = "machine" }, 1500);
             // Stops if the pipe reports the machine as already registered or gives no machine id.
-            if (reply["registered"]?.GetValue<bool>() == true || reply["machineId"]?.ToString() is not { } id) return;
+            if (reply["registered"]?.GetValue<bool>() == true || reply["machineId"]?.ToString() is not { } id) { registering = false; return; }
             machineId = id;
-            // Set before the script runs. It is cleared by the next routed page message or by an
-            // exception.
-            registering = true;
             await web.EvaluateJavascriptAsync(Core.Machine.RegisterScript(
                 id, Environment.MachineName, Program.Os, Program.Version));
         }

@@ -76,11 +76,12 @@ sealed class Tray : IPathMethodHandler
 
     public static async Task<Tray?> StartAsync(SynchronizationContext ui, Action activate, Action refresh)
     {
+        Tray? t = null;
         try
         {
             // Handlers are added before the name is claimed, so calls that arrive as soon as the
             // name is owned are answered.
-            var t = new Tray(ui, activate, refresh);
+            t = new Tray(ui, activate, refresh);
             await t.bus.ConnectAsync();
             t.bus.AddMethodHandlers([t, new MenuHandler(t)]);
             // The name may be taken over from an older owner and may be given up to a newer one.
@@ -99,7 +100,8 @@ sealed class Tray : IPathMethodHandler
         {
             Program.Debug($"tálca: {e}");
             // Any failure in connecting, claiming the name or subscribing leaves the program with
-            // no tray, and the caller gets null.
+            // no tray: the connection is closed and the caller gets null.
+            t?.bus.Dispose();
             return null;
         }
     }

@@ -372,7 +372,7 @@ internal sealed class TrayContext : ApplicationContext
         }
 
         helpOn = on;
-        helpEnding = false;
+        if (!on) helpEnding = false;   // amíg a leállítás fut, a lekérdezés még bekapcsolva láthatja
         peopleSeen = on ? people.Count : 0;
         claimedSeen = on ? claimed : "";
         if (!on) helpWarned = false;

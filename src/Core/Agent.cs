@@ -205,7 +205,8 @@ public sealed partial class Agent
                         req.Headers.Authorization = new("Bearer", token);
                         req.Headers.Add("X-Hub", "1");
                         using var r = await http.SendAsync(req, ct);
-                        if (r.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                        // Csak az elküldött tokent dobjuk el, a közben regisztráltat nem.
+                        if (r.StatusCode == System.Net.HttpStatusCode.Unauthorized && machine.Token == token)
                         {
                             machine = machine with { Token = null };
                             SaveMachine(machine);
@@ -251,8 +252,11 @@ public sealed partial class Agent
         req.Headers.Authorization = new("Bearer", token);
         req.Headers.Add("X-Hub", "1");
         using var r = await http.SendAsync(req, stop.Token);
-        var j = (await r.Content.ReadAsStringAsync(stop.Token)) is var raw && JsonNode.Parse(raw) is JsonObject parsed ? parsed
-            : new JsonObject();
+        var raw = await r.Content.ReadAsStringAsync(stop.Token);
+        var j = new JsonObject();
+        // A nem JSON hibaoldalnál is a HTTP-állapot jut a hívóhoz.
+        try { if (JsonNode.Parse(raw) is JsonObject parsed) j = parsed; }
+        catch (JsonException) when (!r.IsSuccessStatusCode) { }
         return r.IsSuccessStatusCode
             ? j
             : throw new InvalidOperationException((string?)j["error"] ?? $"HTTP {(int)r.StatusCode}");
@@ -301,6 +305,7 @@ public sealed partial class Agent
         };
         req.Headers.Authorization = new("Basic", Remote.BasicAuth(pw));
         using var r = await sunshine.SendAsync(req, stop.Token);
+        r.EnsureSuccessStatusCode();
         return JsonNode.Parse(await r.Content.ReadAsStringAsync(stop.Token)) as JsonObject ?? new();
     }
 

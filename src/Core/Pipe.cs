@@ -17,7 +17,7 @@ public static class Pipe
     /// <summary>Named pipe-kiszolgáló: minden csatlakozáshoz új példányt hoz létre a
     /// megadott gyárral.</summary>
     public static Task ServeAsync(Func<NamedPipeServerStream> create, Func<JsonObject, Task<JsonObject>> handle, CancellationToken ct)
-        => ServeAsync(async c => { var server = create(); try { await server.WaitForConnectionAsync(c); return server; } catch (OperationCanceledException) { await server.DisposeAsync(); throw; } }, handle, ct);
+        => ServeAsync(async c => { var server = create(); try { await server.WaitForConnectionAsync(c); return server; } catch { await server.DisposeAsync(); throw; } }, handle, ct);
 
     /// <summary>Unix-socket-kiszolgáló a szolgáltatás-ügynöknek (Linux).
     /// Induláskor törli az elavult socket-fájlt, majd beállítja a megadott jogosultságot.</summary>
@@ -41,6 +41,8 @@ public static class Pipe
             Stream client;
             try { client = await accept(ct); }
             catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException) { break; }
+            // Egy félresikerült csatlakozás (pl. azonnal bontó kliens) nem állítja le a kiszolgálót.
+            catch (Exception e) when (e is IOException or SocketException) { continue; }
 
             _ = Task.Run(async () =>
             {

@@ -46,8 +46,9 @@ public static class Update
         using (var src = await http.GetStreamAsync(u.Url, ct))
         using (var dst = File.Create(file + ".part"))
             await src.CopyToAsync(dst, ct);
-        await using var bytes = File.OpenRead(file + ".part");
-        var sha = Convert.ToHexStringLower(await SHA256.HashDataAsync(bytes, ct));
+        string sha;
+        await using (var bytes = File.OpenRead(file + ".part"))
+            sha = Convert.ToHexStringLower(await SHA256.HashDataAsync(bytes, ct));
         if (sha != u.Sha256)
         {
             File.Delete(file + ".part");

@@ -1,4 +1,5 @@
 // The Linux agent's jobs (J15–J20), through `solrevik --agent` and its socket, as the app uses it.
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -50,6 +51,18 @@ public class AgentTests(Stack s)
         Assert.False((bool?)(await Ask("help-status"))["on"]);
         var bundle = (string)(await Ask("nb-debug", null, 60_000))["path"]!;
         Assert.True(new FileInfo(bundle).Length > 0);
+
+        // A connection that fails while it is accepted does not stop the server.
+        var path = Path.Combine(s.Home, "pipe.sock");
+        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        listener.Bind(new UnixDomainSocketEndPoint(path));
+        listener.Listen(4);
+        using var stop = new CancellationTokenSource();
+        var accepts = 0;
+        _ = Core.Pipe.ServeAsync(async c => ++accepts == 1 ? throw new IOException("reset")
+            : new NetworkStream(await listener.AcceptAsync(c), ownsSocket: true), _ => Task.FromResult(new JsonObject { ["ok"] = true }), stop.Token);
+        Assert.True((bool?)(await Core.Pipe.AskAsync(new JsonObject { ["cmd"] = "status" }, 3000, path))["ok"]);
+        stop.Cancel();
     }
 
     [Fact]

@@ -30,7 +30,15 @@ public class RemoteTests(Stack s)
         Stack.Run("pkill", "-f /usr/bin/sunshine");
         s.StopAgent();
         s.StartAgent(fresh: true);
-        if (Directory.Exists(Path.Combine(s.Home, ".config/sunshine"))) Directory.Delete(Path.Combine(s.Home, ".config/sunshine"), true);
+        var dir = Path.Combine(s.Home, ".config/sunshine");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        // Sunshine cannot store the credentials: no config is written and no password reaches the agent.
+        Directory.CreateDirectory(Path.Combine(dir, "sunshine_state.json"));
+        s.StartLoaded("--hidden");
+        Stack.Until(() => s.AppLog.ToList().Any(l => l.Contains("Sunshine-beállítás: sunshine --creds")), 30, "credentials refused");
+        Assert.False((bool?)(await Stack.Ask(new JsonObject { ["cmd"] = "machine" }))["sunshine"]);
+        Assert.False(File.Exists(Path.Combine(dir, "sunshine.conf")));
+        Directory.Delete(dir, true);
         s.StartLoaded("--hidden");
         Stack.Until(async () => (bool?)(await Stack.Ask(new JsonObject { ["cmd"] = "machine" }))["sunshine"] == true, 30, "password");
         Assert.True(Core.Remote.HasSettings(File.ReadAllText(Path.Combine(s.Home, ".config/sunshine/sunshine.conf"))));
@@ -52,6 +60,7 @@ public class RemoteTests(Stack s)
         Stack.Until(() => !Streaming(), 20, "stream closed");
 
         Stack.NetBird(loggedIn: true, connected: false);
+        Stack.Until(() => s.Menu().Any(e => e.Label == "Céges hálózat: kikapcsolva"), 30, "network off");
         s.Click(Environment.MachineName);
         Stack.Until(() => s.Notes.Has("Előbb kapcsold be a céges hálózatot."), 30, "network needed");
     }
@@ -75,6 +84,10 @@ public class RemoteTests(Stack s)
         Stack.Until(() => s.Notes.Has("A rendszergazdák értesítést kaptak."), 30, "help on");
         Assert.Equal("Nem nyomtat a nyomtató", (string?)(await Stack.HubMachineAsync(id))["help"]!["note"]);
         Stack.Until(() => s.Menu().Any(e => e.Label.StartsWith("Segítségkérés aktív")), 20, "menu");
+        // The network refresh that opening the menu runs keeps the tray's attention state.
+        s.Menu();
+        Thread.Sleep(3000);
+        Assert.Contains("NeedsAttention", Stack.Gdbus($"--dest org.kde.StatusNotifierItem-{s.App!.Id}-1 --object-path /StatusNotifierItem --method org.freedesktop.DBus.Properties.Get org.kde.StatusNotifierItem Status"));
 
         await Stack.HubAsync("/_stub/claim", new JsonObject { ["id"] = id, ["byName"] = "Gazda Géza" });
         Stack.Until(() => s.Notes.Has("Gazda Géza foglalkozik a kéréseddel"), 30, "claimed");
