@@ -14,7 +14,7 @@ internal sealed class MainForm : Form
     private readonly WebView2 web = new() { Dock = DockStyle.Fill };
     private readonly System.Windows.Forms.Timer idleTimer = new() { Interval = 15000 };
     private readonly OfflineGuard offline = new();
-    private readonly System.Windows.Forms.Timer offlineTimer = new() { Interval = 15000 };
+    private readonly System.Windows.Forms.Timer offlineTimer = new() { Interval = Offline.RetryMs };
     private static readonly HttpClient probe = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(5) };
     private readonly Dictionary<ulong, string> navUris = new();
     public bool AllowClose;

@@ -24,7 +24,7 @@ internal sealed class MainWindow
     private readonly WebView web;
     private readonly Application app;
     private readonly NetworkSession session;
-    private const string Home = "https://app.solrevik.example/";
+    private const string Home = Core.Machine.Hub + "/";
 
     /// <summary>
     /// Invoked by the "menu" window action with the position of the last recorded pointer press.
@@ -66,30 +66,14 @@ internal sealed class MainWindow
         // is the base URI of the offline page. It skips pages that already have a
         // window.chrome.webview. postMessage JSON-encodes the message and dispatches it as a DOM
         // event. __solrevikRecv passes incoming data to each registered message listener.
-        content.AddScript(UserScript.New(
-            """
-            (() => {
-              if (window.top !== window || (window.chrome && window.chrome.webview)) return;
-              const hub = location.origin === 'https://app.solrevik.example';
-              if (!hub && location.href !== 'about:blank') return;
-              const listeners = new Set();
-              const webview = {
-                postMessage: (m) => document.dispatchEvent(new CustomEvent('solrevik-host', { detail: JSON.stringify(m) })),
-                addEventListener: (t, f) => { if (t === 'message') listeners.add(f); },
-                removeEventListener: (t, f) => { if (t === 'message') listeners.delete(f); },
-              };
-              window.chrome = Object.assign(window.chrome || {}, { webview });
-              Object.defineProperty(window, '__solrevikRecv', { value: (data) => { for (const f of listeners) { try { f({ data }); } catch (e) { console.error(e); } } } });
-              if (hub) window.__solrevikWin = 1;
-            })();
-            """, UserContentInjectedFrames.TopFrame, UserScriptInjectionTime.Start, null, null));
+        content.AddScript(UserScript.New(Core.LinuxShell.PageScript,
+            UserContentInjectedFrames.TopFrame, UserScriptInjectionTime.Start, null, null));
         // CustomEvent.detail a DOM hídon belül csak a világon innen olvasható; hossz-korlát
-        content.AddScript(UserScript.NewForWorld(
-            "document.addEventListener('solrevik-host', (e) => { if (typeof e.detail === 'string' && e.detail.length < 65536) window.webkit.messageHandlers.solrevik.postMessage(e.detail); });",
-            UserContentInjectedFrames.TopFrame, UserScriptInjectionTime.Start, "solrevik", null, null));
+        content.AddScript(UserScript.NewForWorld(Core.LinuxShell.BridgeScript,
+            UserContentInjectedFrames.TopFrame, UserScriptInjectionTime.Start, Core.LinuxShell.World, null, null));
         // The handler exists only in the "solrevik" world, the same world as the second script, so
         // the page reaches it only through the DOM event.
-        content.RegisterScriptMessageHandler("solrevik", "solrevik");
+        content.RegisterScriptMessageHandler(Core.LinuxShell.Handler, Core.LinuxShell.World);
         content.OnScriptMessageReceived += (_, args) =>
         {
             // The bridge always posts a JSON string, so any other value is dropped.
@@ -132,7 +116,7 @@ internal sealed class MainWindow
         session.OnDownloadStarted += (_, e) => Downloads.Start(app, e.Download);
         // Every 15 seconds the guard receives the current network availability. Returning true
         // keeps the timer running.
-        GLib.Functions.TimeoutAdd(0, 15000u, () => { DoAsync(offline.OnTick(Gio.NetworkMonitorHelper.GetDefault().GetNetworkAvailable())); return true; });
+        GLib.Functions.TimeoutAdd(0, Core.Offline.RetryMs, () => { DoAsync(offline.OnTick(Gio.NetworkMonitorHelper.GetDefault().GetNetworkAvailable())); return true; });
         Gio.NetworkMonitorHelper.GetDefault().OnNetworkChanged += (_, e) => DoAsync(offline.OnNetwork(e.NetworkAvailable));
     }
 
@@ -340,7 +324,7 @@ internal sealed class MainWindow
                         // Reading only the headers is enough for the status. Redirects are not
                         // followed, so a 3xx status is reported as is. A timeout or network error
                         // gives null.
-                        using var response = await probe.GetAsync("https://app.solrevik.example/healthz", HttpCompletionOption.ResponseHeadersRead);
+                        using var response = await probe.GetAsync(Core.Machine.Hub + "/healthz", HttpCompletionOption.ResponseHeadersRead);
                         status = (int)response.StatusCode;
                     }
                     catch (Exception) { status = null; }
