@@ -130,7 +130,7 @@ sealed class AgentService : ServiceBase
             var pw = Remote.NewPassword();
             // Credentials are set before the config is written and the password is saved, then the
             // service is restarted with a three-second gap to load both.
-            if (await RunAsync(exe, "--creds solrevik " + pw, SunshineDir) != 0)
+            if (await RunAsync(exe, $"--creds {Remote.SunshineUser} {pw}", SunshineDir) != 0)
                 throw new InvalidOperationException("sunshine --creds: sikertelen");
             Directory.CreateDirectory(Path.GetDirectoryName(conf)!);
             File.WriteAllText(conf, wanted);

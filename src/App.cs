@@ -592,7 +592,7 @@ internal sealed class App
                 var password = Remote.NewPassword();
                 // Order matters: set the host's credentials, write the config, hand the same
                 // password to the service, then restart so the running host loads both.
-                if (await RunAsync(SunshineExe, ["--creds", "solrevik", password], TimeSpan.FromSeconds(30)) != 0)
+                if (await RunAsync(SunshineExe, ["--creds", Remote.SunshineUser, password], TimeSpan.FromSeconds(30)) != 0)
                     throw new InvalidOperationException("sunshine --creds: sikertelen");
                 Directory.CreateDirectory(dir);
                 // Line endings are normalised to `\n` before writing.
@@ -624,7 +624,7 @@ internal sealed class App
                 Program.Notify(app, "Solrevik", "Előbb kapcsold be a céges hálózatot.", "remote");
                 return;
             }
-            if (!File.Exists("/usr/libexec/solrevik/moonlight/AppRun"))
+            if (!File.Exists(Moonlight.Exe))
             {
                 Program.Notify(app, "Solrevik", "A távoli asztal kliense (Moonlight) még nincs telepítve – a Solrevik-szolgáltatás pár percen belül felteszi.", "remote");
                 return;
@@ -641,7 +641,7 @@ internal sealed class App
             // paired only until a successful pairing is recorded.
             if (peer.Help || !MoonlightPair.IsKnown(Moonlight.Known, peer.Id))
             {
-                var r = await MoonlightPair.RunAsync("/usr/libexec/solrevik/moonlight/AppRun", ip, pin, null, Moonlight.Env,
+                var r = await MoonlightPair.RunAsync(Moonlight.Exe, ip, pin, null, Moonlight.Env,
                     l => Program.Debug("moonlight: " + l));
                 Program.Debug($"párosítás: {r}");
                 if (r == MoonlightPair.Result.Failed)
@@ -650,7 +650,7 @@ internal sealed class App
             }
             var (w, h) = ScreenSize();
             // The stream arguments are one command line, with the host quoted.
-            var psi = new ProcessStartInfo("/usr/libexec/solrevik/moonlight/AppRun", Remote.StreamArgs(ip, w, h)) { UseShellExecute = false };
+            var psi = new ProcessStartInfo(Moonlight.Exe, Remote.StreamArgs(ip, w, h)) { UseShellExecute = false };
             foreach (var (key, val) in Moonlight.Env) psi.Environment[key] = val;
             Program.Debug($"stream: {ip} {w}x{h}");
             Process.Start(psi);

@@ -23,8 +23,8 @@ internal static class LinuxAgent {
     /// dnf call per component per start.</summary>
     private static readonly (string Name, string Marker)[] Packages = {
         ("netbird", "/usr/bin/netbird"),
-        ("Sunshine", "/usr/bin/sunshine"),
-        ("solrevik-moonlight", "/usr/libexec/solrevik/moonlight/AppRun"),
+        ("Sunshine", SunshineExe),
+        ("solrevik-moonlight", Moonlight.Exe),
     };
     /// <summary>
     /// Holds the desktop-installed marker and is restricted to the owner by Protect before that
@@ -194,7 +194,7 @@ internal static class LinuxAgent {
     private static async Task EnsureNewAppAsync(CancellationToken ct) {
         // Its presence is one of the two inputs that decide whether solrevik-desktop is installed.
         string marker = Path.Combine(StateDir, "desktop-installed");
-        if (Bridge.ShouldInstall(File.Exists("/usr/bin/solrevik-desktop"),
+        if (Bridge.ShouldInstall(File.Exists(Bridge.LinuxExe),
                 File.Exists(marker)))
         {
             Log("telepítés a Solrevik-tárolóból: solrevik-desktop");
@@ -209,7 +209,7 @@ internal static class LinuxAgent {
                 Log($"solrevik-desktop telepítése nem sikerült ({code}) {inOut.Trim()}");
         }
         // Mark only after confirming the client is really there.
-        if (Bridge.Active && File.Exists("/usr/bin/solrevik-desktop") && !File.Exists(marker)) {
+        if (Bridge.Active && File.Exists(Bridge.LinuxExe) && !File.Exists(marker)) {
             // Creates StateDir and limits it to root before the marker is written. The marker is
             // written only when the binary actually exists.
             Protect(StateDir);

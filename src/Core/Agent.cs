@@ -299,7 +299,7 @@ public sealed partial class Agent
 
     private async Task<JsonObject> SunshineAsync(HttpMethod method, string path, JsonObject? body, string pw)
     {
-        using var req = new HttpRequestMessage(method, "https://localhost:47990" + path)
+        using var req = new HttpRequestMessage(method, Remote.SunshineApi + path)
         {
             Content = body is null ? null : JsonContent.Create(body),
         };

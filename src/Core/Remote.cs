@@ -63,7 +63,7 @@ public static class Remote
 
     /// <summary>Basic-auth érték a saját Sunshine-felhasználóval és a megadott jelszóval.</summary>
     public static string BasicAuth(string password)
-        => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("solrevik:" + password));
+        => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(SunshineUser + ":" + password));
 
     /// <summary>A szerver gép-listája Peer-ekre: az id nélküliek kimaradnak, a segítséget kérők
     /// a lista végére kerülnek, azon belül név szerint rendezve.</summary>

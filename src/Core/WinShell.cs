@@ -23,7 +23,7 @@ public static class WinShell
             if (action == null || !HelpActions.Contains(action)) return null;
             var note = ((string?)obj["note"] ?? "").Trim();
             var id = (string?)obj["id"] ?? "";
-            if (action == "help-connect" && !System.Text.RegularExpressions.Regex.IsMatch(id, "^[A-Za-z0-9-]{8,64}$")) return null;
+            if (action == "help-connect" && !Machine.ValidId(id)) return null;
             return new HelpMsg(action, note.Length > 500 ? note[..500] : note, action == "help-connect" ? id : "");
         }
         catch (Exception) { return null; }
