@@ -127,10 +127,8 @@ internal sealed class App
         // Keeps the application running with no visible window, for tray-only (`--hidden`) starts.
         // `Quit` releases it.
         app.Hold();
-        var dataDir = GLib.Functions.GetUserDataDir();
-        var cacheDir = GLib.Functions.GetUserCacheDir();
-        var dataRoot = Path.Combine(dataDir, "solrevik", "webkit");
-        var cacheRoot = Path.Combine(cacheDir, "solrevik", "webkit");
+        var dataRoot = Path.Combine(GLib.Functions.GetUserDataDir(), "solrevik", "webkit");
+        var cacheRoot = Path.Combine(GLib.Functions.GetUserCacheDir(), "solrevik", "webkit");
         session = NetworkSession.New(dataRoot, cacheRoot);
         // Cookies are persisted in SQLite under the data directory, so the built-in browser's
         // sign-in survives restarts.
@@ -276,11 +274,9 @@ internal sealed class App
                 // Entries with no click action are shown greyed out even when marked enabled, for
                 // example submenu headers.
                 b.SetSensitive(e.Enabled && e.Click is not null);
-                var click = e.Click;
-                var keep = e.KeepOpen;
                 // Entries with `KeepOpen` leave the popover up, so toggles can be clicked
                 // repeatedly. All other entries close it before running their action.
-                b.OnClicked += (_, _) => { if (!keep) pop.Popdown(); click?.Invoke(); };
+                b.OnClicked += (_, _) => { if (!e.KeepOpen) pop.Popdown(); e.Click?.Invoke(); };
                 box.Append(b);
                 if (e.Children is { } sub) Populate(sub, depth + 1);
             }

@@ -109,13 +109,12 @@ internal static class LinuxAgent {
         string unit = $"solrevik-update-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
         Log($"frissítés: {string.Join(", ", ups.Select(u => u.Name + " " + u.Evr))} ({unit})");
         // Only the packages just reported as upgradable.
-        string runner = "systemd-run";
         // There is no --wait, so systemd-run returns as soon as the unit starts. That is why 30
         // seconds is enough, and the agent may be stopped by the upgrade it started.
         List<string> args = new() { "--unit", unit, "--collect", "--quiet",
             "dnf", "-y", "-q", "upgrade" };
         args.AddRange(ups.Select(u => u.Name));
-        (int code, string output) = await RunAsync(runner, args,
+        (int code, string output) = await RunAsync("systemd-run", args,
             TimeSpan.FromSeconds(30), ct);
         if (code != 0) throw new InvalidOperationException("systemd-run: " + output.Trim());
         // When the solrevik package is not in the list, FirstOrDefault returns a default tuple
@@ -143,13 +142,12 @@ internal static class LinuxAgent {
         // Missing packages are found by their marker binaries, not by dnf queries.
         if (missing.Length > 0) {
             Log("telepítés a Solrevik-tárolóból: " + string.Join(", ", missing));
-            string runner = "systemd-run";
             List<string> args = new() { "--unit", $"solrevik-install-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}",
                 "--collect", "--wait", "--quiet", "dnf", "-y", "-q", "install" };
             args.AddRange(missing);
             // --wait makes this await the whole install. The exit code is ignored: a failed
             // package keeps its marker missing and is retried on the next call.
-            await RunAsync(runner, args, TimeSpan.FromMinutes(15), ct);
+            await RunAsync("systemd-run", args, TimeSpan.FromMinutes(15), ct);
         }
         await EnsureNewAppAsync(ct);
         // Sunshine needs CAP_SYS_ADMIN for screen capture on Wayland. A file
@@ -198,9 +196,8 @@ internal static class LinuxAgent {
                 File.Exists(marker)))
         {
             Log("telepítés a Solrevik-tárolóból: solrevik-desktop");
-            string runner = "systemd-run";
             (int code, string inOut) = await RunAsync(
-                runner, new[] { "--unit", $"solrevik-desktop-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}",
+                "systemd-run", new[] { "--unit", $"solrevik-desktop-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}",
                     "--collect", "--wait", "--quiet", "dnf", "-y", "-q",
                     "--refresh", "install", "solrevik-desktop" },
                 TimeSpan.FromMinutes(15), ct);

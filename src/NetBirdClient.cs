@@ -64,8 +64,7 @@ public static class NetBirdClient
     public static async Task<string> DebugBundleAsync()
     {
         var (code, output) = await CliAsync(["debug", "bundle", "--anonymize"], TimeSpan.FromMinutes(3));
-        var path = NetBird.BundlePath(output);
-        return path ?? throw new InvalidOperationException(code == 0 ? "a NetBird nem adta meg a csomag helyét" : output.Trim());
+        return NetBird.BundlePath(output) ?? throw new InvalidOperationException(code == 0 ? "a NetBird nem adta meg a csomag helyét" : output.Trim());
     }
 
     private static async Task<(int Code, string Out)> CliAsync(string[] args, TimeSpan timeout)

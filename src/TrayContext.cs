@@ -338,7 +338,7 @@ internal sealed class TrayContext : ApplicationContext
         try { r = await Core.Pipe.AskAsync(new JsonObject { ["cmd"] = "help-status" }, timeoutMs: 1500); }
         catch (Exception) { helpItem.Text = "Segítséget kérek…"; return; }
 
-        var on = (bool?)r!["on"] == true;
+        var on = (bool?)r["on"] == true;
         var until = (long?)r["until"] ?? 0;
         var people = ((r["people"] as JsonArray) ?? new JsonArray())
             .Select(x => (string?)x ?? "").Where(x => x.Length > 0).ToList();

@@ -24,16 +24,15 @@ public static class NetBirdMenu
                 ? "Kikapcsolás"
                 : s.State == NbState.NeedsLogin ? "Bejelentkezés (Solrevik-fiókkal)" : "Bekapcsolás", "nb-toggle",
             !busy && s.State != NbState.Missing));
-        var h = items;
         if (conn)
         {
-            h.Add(NbMenuItem.Line);
-            h.Add(new NbMenuItem("IP másolása (" + s.Ip + ")", "copy:" + s.Ip));
-            if (s.Fqdn.Length > 0) h.Add(new NbMenuItem("Név másolása (" + s.Fqdn + ")", "copy:" + s.Fqdn));
+            items.Add(NbMenuItem.Line);
+            items.Add(new NbMenuItem("IP másolása (" + s.Ip + ")", "copy:" + s.Ip));
+            if (s.Fqdn.Length > 0) items.Add(new NbMenuItem("Név másolása (" + s.Fqdn + ")", "copy:" + s.Fqdn));
             var exits = nets.Where(n => n.IsExitNode).ToList();
             if (exits.Count > 0)
             {
-                h.Add(new NbMenuItem("Exit node (internet a céges hálózaton át)", null, true, null,
+                items.Add(new NbMenuItem("Exit node (internet a céges hálózaton át)", null, true, null,
                 [
                     new NbMenuItem("Nincs", "exit:", true, !exits.Any(e => e.Selected)),
                     ..exits.Select(e => new NbMenuItem(e.Id, "exit:" + e.Id, true, e.Selected)),
@@ -42,7 +41,7 @@ public static class NetBirdMenu
             var routes = nets.Where(n => !n.IsExitNode).ToList();
             if (routes.Count > 0)
             {
-                h.Add(new NbMenuItem("Hálózatok", null, true, null,
+                items.Add(new NbMenuItem("Hálózatok", null, true, null,
                     [..routes.Select(n => new NbMenuItem(
                         n.Range.Length > 0 && n.Range != n.Id ? $"{n.Id} ({Clip(n.Range, 50)})" : n.Id,
                         (n.Selected ? "net-off:" : "net-on:") + n.Id, true, n.Selected))]));
@@ -50,16 +49,16 @@ public static class NetBirdMenu
             var peers = (s.PeerList ?? []).OrderByDescending(p => p.Online).ThenBy(p => p.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
             if (peers.Count > 0)
             {
-                h.Add(new NbMenuItem($"Gépek ({s.PeersOnline}/{s.Peers})", null, true, null,
+                items.Add(new NbMenuItem($"Gépek ({s.PeersOnline}/{s.Peers})", null, true, null,
                     [..peers.Take(MaxPeers).Select(p => new NbMenuItem($"{(p.Online ? "●" : "○")} {p.Name} – {p.Ip}", "copy:" + p.Ip))
                         , ..(peers.Count > MaxPeers ? new[] { new NbMenuItem($"… és még {peers.Count - MaxPeers}", null, false) } : System.Array.Empty<NbMenuItem>())]));
             }
         }
-        h.Add(NbMenuItem.Line);
+        items.Add(NbMenuItem.Line);
         if (autoConnect is { } auto)
-            h.Add(new NbMenuItem("Kapcsolódás induláskor", auto ? "auto-off" : "auto-on", conn && !busy, auto));
-        h.Add(new NbMenuItem("Hibakereső csomag készítése…", "debug", !busy && s.State != NbState.Missing));
-        return new NbMenuItem(s.Text, null, Children: h);
+            items.Add(new NbMenuItem("Kapcsolódás induláskor", auto ? "auto-off" : "auto-on", conn && !busy, auto));
+        items.Add(new NbMenuItem("Hibakereső csomag készítése…", "debug", !busy && s.State != NbState.Missing));
+        return new NbMenuItem(s.Text, null, Children: items);
     }
 
     /// <summary>Egy menüponthoz tartozó parancssori lépések,

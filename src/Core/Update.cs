@@ -23,8 +23,7 @@ public static class Update
             if (!Links.IsSolrevik(url) || sha.Length != 64 || !sha.All(c => Uri.IsHexDigit(c)))
                 return null;
             if (v.Major != 0) return null;
-            var mine = Full(current);
-            return Full(v) > mine
+            return Full(v) > Full(current)
                 ? new UpdateInfo(v, url, sha, (string?)o["notes"] ?? "")
                 : null;
         }

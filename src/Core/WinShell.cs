@@ -38,7 +38,7 @@ public static class WinShell
             ["on"] = (bool?)status["on"] ?? false,
             ["until"] = (long?)status["until"] ?? 0,
             ["claimedBy"] = (string?)status["claimedBy"] ?? "",
-            ["people"] = (JsonNode?)(status["people"] as JsonArray)?.DeepClone() ?? new JsonArray(),
+            ["people"] = (status["people"] as JsonArray)?.DeepClone() ?? new JsonArray(),
             ["canExtend"] = (bool?)status["canExtend"] != false,
         };
         return o.ToJsonString();
@@ -55,8 +55,8 @@ public static class WinShell
     {
         try
         {
-            if ((string?)(JsonNode.Parse(json) as JsonObject)?["kind"] != "solrevik-win") return null;
-            var action = (string?)((JsonObject)JsonNode.Parse(json)!)["action"];
+            if (JsonNode.Parse(json) is not JsonObject obj || (string?)obj["kind"] != "solrevik-win") return null;
+            var action = (string?)obj["action"];
             return action != null && Actions.Contains(action) ? action : null;
         }
         catch (Exception) { return null; }
