@@ -525,11 +525,11 @@ internal sealed class App
 
     private MenuEntry RemoteMenu()
     {
-        return new("Irodai gépem", true, null, LoadState());
+        return new("Irodai gépem", true, null, PeerEntries());
 
         // Three cases: the last peer query failed (its message is shown), no peers were returned,
         // or one entry per peer.
-        IReadOnlyList<MenuEntry> LoadState() => peersError is not null
+        IReadOnlyList<MenuEntry> PeerEntries() => peersError is not null
             ? [new MenuEntry("Nem elérhető: " + peersError, false)]
             : peers.Count == 0
                 ? [new MenuEntry("Nincs másik géped a Geomegában", false)]

@@ -196,14 +196,14 @@ internal static class LinuxAgent {
                 File.Exists(marker)))
         {
             Log("telepítés a Solrevik-tárolóból: solrevik-desktop");
-            (int code, string inOut) = await RunAsync(
+            (int code, string installOut) = await RunAsync(
                 "systemd-run", new[] { "--unit", $"solrevik-desktop-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}",
                     "--collect", "--wait", "--quiet", "dnf", "-y", "-q",
                     "--refresh", "install", "solrevik-desktop" },
                 TimeSpan.FromMinutes(15), ct);
             // A failed install is logged, not thrown, so the rest of setup still runs.
             if (code != 0)
-                Log($"solrevik-desktop telepítése nem sikerült ({code}) {inOut.Trim()}");
+                Log($"solrevik-desktop telepítése nem sikerült ({code}) {installOut.Trim()}");
         }
         // Mark only after confirming the client is really there.
         if (Bridge.Active && File.Exists(Bridge.LinuxExe) && !File.Exists(marker)) {

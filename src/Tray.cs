@@ -20,7 +20,7 @@ sealed class Tray : IPathMethodHandler
     /// Entries carry their children and a stable id. The dbusmenu layout is only
     /// valid for the revision it was generated from, so ids never move while a
     /// revision is live, and any structural change goes out as LayoutUpdated.
-    sealed record Node(MenuEntry E, List<int> Kids);
+    sealed record Node(MenuEntry Entry, List<int> Kids);
     /// <summary>
     /// Id 0 stands for the root, and ids 1 to Nodes.Count map to Nodes[id - 1], in the order
     /// Flatten appends them.
@@ -31,7 +31,7 @@ sealed class Tray : IPathMethodHandler
         /// Ids of 0, below 0 or past the end give null, so a client still using ids from an older
         /// revision gets nothing instead of an exception.
         /// </summary>
-        public MenuEntry? Entry(int id) => id < 1 || id > Nodes.Count ? null : Nodes[id - 1].E;
+        public MenuEntry? Entry(int id) => id < 1 || id > Nodes.Count ? null : Nodes[id - 1].Entry;
         /// <summary>
         /// Id 0 returns Root, and an id past the end yields an empty list, so it is written as a
         /// leaf.
@@ -395,8 +395,8 @@ sealed class Tray : IPathMethodHandler
                     // Empty is "all of them" by spec.
                     var r = m.GetBodyReader();
                     var ids = new List<int>();
-                    var ids2 = r.ReadArrayStart(DBusType.Int32);
-                    while (r.HasNext(ids2)) ids.Add(r.ReadInt32());
+                    var idsEnd = r.ReadArrayStart(DBusType.Int32);
+                    while (r.HasNext(idsEnd)) ids.Add(r.ReadInt32());
                     if (ids.Count == 0) ids.AddRange(Enumerable.Range(1, items.Nodes.Count));
                     var w = ctx.CreateReplyWriter("a(ia{sv})");
                     var d = w.WriteArrayStart(DBusType.Struct);
