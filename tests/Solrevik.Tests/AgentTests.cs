@@ -1,4 +1,4 @@
-// The Linux agent's jobs (J15–J20), through `solrevik --agent` and its socket, as the app uses it.
+// The Linux agent's jobs, through `solrevik --agent` and its socket, as the app uses it.
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -39,7 +39,7 @@ public class AgentTests(Stack s)
             new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = client, ["XDG_CACHE_HOME"] = client }).Code;
 
     [Fact]
-    public async Task J15_SocketCommandsAnswerFromState()
+    public async Task SocketCommandsAnswerFromState()
     {
         Assert.Equal("0.9.0", (string?)(await Ask("status"))["version"]);
         var machine = await Ask("machine");
@@ -66,7 +66,7 @@ public class AgentTests(Stack s)
     }
 
     [Fact]
-    public void J16_StartInstallsMissingPackagesSetsCapabilityAndRetargetsNetBird()
+    public void StartInstallsMissingPackagesSetsCapabilityAndRetargetsNetBird()
     {
         s.StopAgent();
         foreach (var f in new[] { "/usr/bin/sunshine", "/usr/libexec/solrevik/moonlight/AppRun" }) File.Delete(f);
@@ -78,7 +78,7 @@ public class AgentTests(Stack s)
     }
 
     [Fact]
-    public async Task J17_UpdateCheckIsUpToDateThenInstallsANewerPackage()
+    public async Task UpdateCheckIsUpToDateThenInstallsANewerPackage()
     {
         Assert.Equal("naprakesz", (string?)(await Ask("update-check", null, 120_000))["state"]);
         const string repo = "/usr/share/solrevik-stubs/pkg/repo";
@@ -100,7 +100,7 @@ public class AgentTests(Stack s)
     }
 
     [Fact]
-    public async Task J18_ReportReachesHubAndUnauthorizedDropsToken()
+    public async Task ReportReachesHubAndUnauthorizedDropsToken()
     {
         var id = await Stack.RegisterAsync();
         var token = (string)(await Stack.HubMachineAsync(id))["token"]!;
@@ -111,7 +111,7 @@ public class AgentTests(Stack s)
     }
 
     [Fact]
-    public async Task J19_J20_HubCommandsClaimAndPairAndEndingHelpUnpairs()
+    public async Task HubCommandsClaimAndPairAndEndingHelpUnpairs()
     {
         var id = await Stack.RegisterAsync();
         SunshineUp();

@@ -1,5 +1,5 @@
-// The Linux desktop app's window, page bridge, offline page, links, registration, hand-off and quit
-// (J1–J5, J13, J14), run as `solrevik` under the session's display and bus.
+// The Linux desktop app's window, page bridge, offline page, links, registration, hand-off and quit,
+// run as `solrevik` under the session's display and bus.
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -11,7 +11,7 @@ public class DesktopTests(Stack s)
     private static Task Page(string selector) => Stack.PageAsync(new JsonObject { ["click"] = selector });
 
     [Fact]
-    public void J1_HiddenStartLoadsThePageAndASecondLaunchShowsTheWindow()
+    public void HiddenStartLoadsThePageAndASecondLaunchShowsTheWindow()
     {
         s.StartLoaded("--hidden");
         Assert.False(Stack.Shown());
@@ -22,7 +22,7 @@ public class DesktopTests(Stack s)
     }
 
     [Fact]
-    public async Task J2_TitleBarActionsReachTheWindowAndItsStateGoesBack()
+    public async Task TitleBarActionsReachTheWindowAndItsStateGoesBack()
     {
         s.StartLoaded();
         await Page("#btn-max");
@@ -35,7 +35,7 @@ public class DesktopTests(Stack s)
     }
 
     [Fact]
-    public void J3_OfflinePageUntilTheHubAnswersAgain()
+    public void OfflinePageUntilTheHubAnswersAgain()
     {
         s.StopHub();
         try
@@ -49,7 +49,7 @@ public class DesktopTests(Stack s)
     }
 
     [Fact]
-    public async Task J4_ExternalLinksPopupsAndDownloads()
+    public async Task ExternalLinksPopupsAndDownloads()
     {
         var downloads = Path.Combine(s.Home, "Downloads");
         Directory.CreateDirectory(downloads);
@@ -66,7 +66,7 @@ public class DesktopTests(Stack s)
     }
 
     [Fact]
-    public void J5_TheHubPageRegistersTheMachine()
+    public void TheHubPageRegistersTheMachine()
     {
         s.StopAgent();
         s.StartAgent(fresh: true);
@@ -76,7 +76,7 @@ public class DesktopTests(Stack s)
     }
 
     [Fact]
-    public void J13_HandsTheStartOverToTheNewApp()
+    public void HandsTheStartOverToTheNewApp()
     {
         Stack.Run("dnf", "-y -q install solrevik-desktop");
         var env = new Dictionary<string, string> { ["HOME"] = s.Home };
@@ -91,7 +91,7 @@ public class DesktopTests(Stack s)
     }
 
     [Fact]
-    public void J14_QuitFromTheMenuEndsTheApp()
+    public void QuitFromTheMenuEndsTheApp()
     {
         s.StartLoaded("--hidden");
         Stack.Until(() => s.Menu().Count > 0, 20, "tray");

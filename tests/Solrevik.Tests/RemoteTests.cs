@@ -1,5 +1,5 @@
-// Remote desktop and the help request end to end on one machine, which is its own peer here (J9,
-// J10, J12 with the agent's J19/J20).
+// Remote desktop, the help request and Sunshine's preparation end to end on one machine, which is
+// its own peer here, with the agent's hub commands.
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -25,7 +25,7 @@ public class RemoteTests(Stack s)
     private static Task Page(string selector) => Stack.PageAsync(new JsonObject { ["click"] = selector });
 
     [Fact]
-    public async Task J12_SunshineIsPreparedForTheUserAtStart()
+    public async Task SunshineIsPreparedForTheUserAtStart()
     {
         Stack.Run("pkill", "-f /usr/bin/sunshine");
         s.StopAgent();
@@ -46,7 +46,7 @@ public class RemoteTests(Stack s)
     }
 
     [Fact]
-    public async Task J9_RemoteDesktopToTheOwnMachine()
+    public async Task RemoteDesktopToTheOwnMachine()
     {
         Stack.NetBird(loggedIn: true, connected: true);
         await Stack.HubAsync("/_stub/reset", new JsonObject());
@@ -66,7 +66,7 @@ public class RemoteTests(Stack s)
     }
 
     [Fact]
-    public async Task J10_HelpRequestFromAskToEnd()
+    public async Task HelpRequestFromAskToEnd()
     {
         Stack.NetBird(loggedIn: true, connected: true);
         await Stack.HubAsync("/_stub/reset", new JsonObject());

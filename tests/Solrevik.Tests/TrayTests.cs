@@ -1,4 +1,4 @@
-// The tray and popover menu, the update check and the company network menu (J6–J8, J11), driven
+// The tray and popover menu, the update check and the company network menu, driven
 // over the session bus as a tray host does.
 using System.Text.Json.Nodes;
 using Xunit;
@@ -14,7 +14,7 @@ public class TrayTests(Stack s)
         Stack.Until(() => Labels().Any(l => l.StartsWith(label, StringComparison.Ordinal)), seconds, "menu: " + label);
 
     [Fact]
-    public void J6_TrayPublishesTheMenuAndActivateOpensTheWindow()
+    public void TrayPublishesTheMenuAndActivateOpensTheWindow()
     {
         Stack.NetBird(loggedIn: true, connected: false);
         s.StartLoaded("--hidden");
@@ -29,7 +29,7 @@ public class TrayTests(Stack s)
     }
 
     [Fact]
-    public async Task J7_ThePagesMenuActionShowsTheSameMenuOverTheWindow()
+    public async Task ThePagesMenuActionShowsTheSameMenuOverTheWindow()
     {
         s.StartLoaded();
         Assert.False(Stack.PopoverShown());
@@ -38,7 +38,7 @@ public class TrayTests(Stack s)
     }
 
     [Fact]
-    public void J8_CompanyNetworkMenu()
+    public void CompanyNetworkMenu()
     {
         // Off: connect from the menu; then the connected entries run their CLI steps.
         Stack.NetBird(loggedIn: true, connected: false);
@@ -67,7 +67,7 @@ public class TrayTests(Stack s)
     }
 
     [Fact]
-    public void J11_UpdateCheckShowsTheAgentsAnswer()
+    public void UpdateCheckShowsTheAgentsAnswer()
     {
         s.StartLoaded("--hidden");
         UntilMenu("Frissítés keresése");

@@ -1,4 +1,4 @@
-// The shared rules the Windows program's update and hand-off jobs (J21–J23) rest on.
+// The shared rules the Windows program's update and hand-off jobs rest on.
 using System.Net;
 using System.Security.Cryptography;
 using Solrevik.Core;
