@@ -218,9 +218,9 @@ public sealed partial class Agent
                         {
                             // Ha a hub szerint már nincs segítségkérés, és nem most
                             // kapcsoltuk be (2 percen belül), helyben is lezárjuk.
-                            var sh = help;
-                            if (sh is not null && !Remote.HelpExpired(sh, DateTimeOffset.UtcNow)
-                                && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - sh.At > 120_000
+                            var current = help;
+                            if (current is not null && !Remote.HelpExpired(current, DateTimeOffset.UtcNow)
+                                && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - current.At > 120_000
                                 && JsonNode.Parse(await r.Content.ReadAsStringAsync(ct)) is JsonObject j
                                 && j["help"]?.GetValue<bool>() == false)
                             {
