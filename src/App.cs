@@ -376,11 +376,16 @@ internal sealed class App
             return;
         }
         nb = s;
-        // An active help request keeps the tray's attention state and text; otherwise the tooltip
-        // distinguishes only connected from everything else.
-        tray?.SetState(helpOn, helpOn ? "Segítségkérés aktív" : s.State == NbState.Connected ? "Céges hálózat: kapcsolódva" : "Solrevik");
+        ShowTrayState();
         BuildMenu();
     }
+
+    /// <summary>
+    /// An active help request keeps the tray's attention state and text; otherwise the tooltip
+    /// distinguishes only connected from everything else.
+    /// </summary>
+    private void ShowTrayState() =>
+        tray?.SetState(helpOn, helpOn ? "Segítségkérés aktív" : nb.State == NbState.Connected ? "Céges hálózat: kapcsolódva" : "Solrevik");
 
     private async Task ToggleNetBirdAsync(bool auto = false)
     {
@@ -737,7 +742,7 @@ internal sealed class App
             : "Segítségkérés aktív (" + untilText + "-ig) – befejezés";
         if (changed)
         {
-            tray?.SetState(on, on ? "Segítségkérés aktív" : nb.State == NbState.Connected ? "Céges hálózat: kapcsolódva" : "Solrevik");
+            ShowTrayState();
             BuildMenu();
         }
         // The status is forwarded to the window on every poll, changed or not.
